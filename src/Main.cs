@@ -1,0 +1,44 @@
+using System.IO;
+using TaleWorlds.Library;
+using TaleWorlds.MountAndBlade;
+using System.Linq;
+
+
+namespace Raise_your_Banner
+{
+    public class Main : MBSubModuleBase
+    {
+        protected override void OnSubModuleLoad()
+        {
+            base.OnSubModuleLoad();
+            // Reads the config from the module folder at load time; every behaviour created later
+            // takes its values from here.
+            Settings.Instance = SettingsLoader.LoadSettings(Path.Combine(BasePath.Name, "Modules", "RaiseYourBanner", "config.xml"));
+
+        }
+        public override void OnMissionBehaviorInitialize(Mission mission)
+        {
+            base.OnMissionBehaviorInitialize(mission);
+            // Only combat missions get banners.
+            bool is_player_battle = Mission.Current.CombatType == Mission.MissionCombatType.Combat;
+            if (is_player_battle)
+            {
+                // Deployment-controlled battles split into sieges, which use AB, and other
+                // battles, which use AA.
+                bool is_field = Mission.Current.MissionLogics.OfType<DeploymentMissionController>().Any();
+                if (is_field)
+                {
+                    bool is_siege = Mission.Current.MissionLogics.OfType<SiegeDeploymentMissionController>().Any();
+                    if (is_siege)
+                    {
+                        mission.AddMissionBehavior(new AB());
+                    }
+                    else
+                    {
+                        mission.AddMissionBehavior(new AA());
+                    }
+                }
+            }
+        }
+    }
+}
