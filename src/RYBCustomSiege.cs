@@ -6,11 +6,8 @@ using TaleWorlds.Engine;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.ObjectSystem;
-using TaleWorlds.CampaignSystem;
-using TaleWorlds.PlayerServices;
 using System.Resources;
 using TaleWorlds.Localization;
-using TaleWorlds.InputSystem;
 
 namespace Raise_your_Banner
 {
@@ -325,7 +322,7 @@ namespace Raise_your_Banner
 
             }
         }
-        private void X_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, OrderController orderController, params object[] delegateParams)
+        private void X_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
         {
             // A follow order makes only ranged bearers switch back to their weapons.
             if (!endbutton && orderType == OrderType.FollowMe)
