@@ -1,0 +1,53 @@
+using System;
+using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade;
+using Xunit;
+
+namespace Raise_your_Banner.Tests
+{
+    /// <summary>The rules that the field and siege behaviours share, with the siege ones' differences.</summary>
+    public class QuotaTests
+    {
+        private static int Flags(Battle battle, params Agent[] troops) =>
+            Array.FindAll(troops, troop => Battle.Extra(troop) != null).Length + battle.Mission.SpawnedEntities.Count;
+
+        [Theory]
+        [InlineData(typeof(AA), false)]
+        [InlineData(typeof(AB), true)]
+        [InlineData(typeof(RTSField), false)]
+        [InlineData(typeof(RTSSiege), true)]
+        [InlineData(typeof(RYBCustomField), false)]
+        [InlineData(typeof(RYBCustomSiege), true)]
+        public void SiegesCountCavalryOnTheInfantryRatioAndHorseArchersOnTheArcherRatio(Type behaviour, bool siege)
+        {
+            Settings settings = Battle.Quotas(0);
+            settings.Infantry = 1;
+            settings.Archer = 1;
+            Settings.Instance = settings;
+            Battle battle = new Battle(Battle.Create(behaviour));
+            Agent rider = battle.Spawn(battle.Attackers, FormationClass.Cavalry, mounted: true);
+            Agent horseArcher = battle.Spawn(battle.Defenders, FormationClass.HorseArcher, mounted: true);
+            battle.Begin();
+            Assert.Equal(siege ? 2 : 0, Flags(battle, rider, horseArcher));
+        }
+
+        [Theory]
+        [InlineData(typeof(AB), true, false)]
+        [InlineData(typeof(AB), false, true)]
+        [InlineData(typeof(RYBCustomSiege), true, false)]
+        [InlineData(typeof(RYBCustomSiege), false, true)]
+        public void AttackerInSiegeAndDefenderInSiegeSwitchEachSide(Type behaviour, bool attackers, bool defenders)
+        {
+            Settings settings = Battle.Quotas(1, 1);
+            settings.AttackerInSiege = attackers;
+            settings.DefenderInSiege = defenders;
+            Settings.Instance = settings;
+            Battle battle = new Battle(Battle.Create(behaviour));
+            Agent attacker = battle.Spawn(battle.Attackers);
+            Agent defender = battle.Spawn(battle.Defenders);
+            battle.Begin();
+            Assert.Equal(attackers, Battle.Extra(attacker) != null);
+            Assert.Equal(defenders, Battle.Extra(defender) != null);
+        }
+    }
+}
