@@ -53,9 +53,9 @@ namespace TaleWorlds.MountAndBlade
 
     public class Agent
     {
-        public enum ControllerType { None, AI, Player }
+        public enum ControllerType { AI, Player }
 
-        public enum WeaponWieldActionType { WithAnimation, Instant, InstantAfterPickUp, WithAnimationUninterruptible }
+        public enum WeaponWieldActionType { Instant, InstantAfterPickUp, WithAnimationUninterruptible }
 
         public delegate void OnAgentHealthChangedDelegate(Agent agent, float oldHealth, float newHealth);
 

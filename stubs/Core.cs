@@ -12,7 +12,7 @@ namespace TaleWorlds.Core
 
     public enum FormationClass { Infantry, Ranged, Cavalry, HorseArcher, Skirmisher, HeavyInfantry, LightCavalry, HeavyCavalry }
 
-    public enum WeaponClass { Undefined, OneHandedSword, TwoHandedSword, OneHandedPolearm, TwoHandedPolearm, Bow, Arrow, ThrowingAxe, ThrowingKnife, Javelin, Banner }
+    public enum WeaponClass { Undefined, OneHandedSword, TwoHandedSword, OneHandedPolearm, TwoHandedPolearm, Bow, ThrowingAxe, ThrowingKnife, Javelin, Banner }
 
     public enum EquipmentIndex { None = -1, Weapon0, Weapon1, Weapon2, Weapon3, ExtraWeaponSlot }
 

@@ -69,7 +69,7 @@ namespace TaleWorlds.MountAndBlade
 
     public class Mission
     {
-        public enum MissionCombatType { Combat, ArenaCombat, NoCombat }
+        public enum MissionCombatType { Combat, NoCombat }
 
         [Flags]
         public enum WeaponSpawnFlags { None = 0 }
@@ -207,7 +207,7 @@ namespace TaleWorlds.MountAndBlade
         public IEnumerable<Agent> GetUnitsWithoutDetachedOnes() => Units;
     }
 
-    public enum OrderType { None, Charge, FollowMe, FireAtWill }
+    public enum OrderType { Charge, FollowMe, FireAtWill }
 
     public delegate void OnOrderIssuedDelegate(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams);
 
