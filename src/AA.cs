@@ -213,7 +213,7 @@ namespace Raise_your_Banner
                         {
 
 
-                            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
+                            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.Contains(agent))
                             {
                                 if (first == true)
                                 {
@@ -224,7 +224,7 @@ namespace Raise_your_Banner
                                     Process2(agent);
                                 }
                                 // As in Troops, the counter is reduced only when the slot was
-                                // empty.
+                                // empty and Troops has not queued the agent for a flag.
                                 atk2[i] = (short)(atk2[i] - set2[i]);
                             }
                         }
@@ -237,7 +237,7 @@ namespace Raise_your_Banner
                         {
 
 
-                            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
+                            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.Contains(agent))
                             {
                                 if (first == true)
                                 {

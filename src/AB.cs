@@ -92,9 +92,9 @@ namespace Raise_your_Banner
                     // companions in the player's party who are not heroes.
                     if (is_soldier || is_Player_team)
                     {
-                        // Both quotas count the same agent. If Troops equips it first, slot 4 is
-                        // no longer empty, so Troops2 counts it but gives nothing and keeps its
-                        // counter at or above the ratio.
+                        // Both quotas count the same agent. If Troops equips or queues it first,
+                        // Troops2 counts it but gives nothing and keeps its counter at or above
+                        // the ratio.
                         Troops(agent);
                         Troops2(agent);
                     }
@@ -186,7 +186,7 @@ namespace Raise_your_Banner
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[4].IsEmpty && !ryblist.Contains(agent))
                         {
                             if (first)
                             {
@@ -206,7 +206,7 @@ namespace Raise_your_Banner
                     def2[i]++;
                     if (def2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[4].IsEmpty && !ryblist.Contains(agent))
                         {
                             if (first)
                             {

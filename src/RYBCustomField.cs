@@ -92,8 +92,8 @@ namespace Raise_your_Banner
                     {
                         // Both selections run for every qualifying agent, each with its own
                         // counters. One soldier can therefore be picked for both a standard and a
-                        // small flag. Whichever equips first fills slot 4, and the second then
-                        // finds the slot occupied.
+                        // small flag. Troops runs first; once it has equipped or queued the soldier,
+                        // Troops2 passes its pick on to the next one.
                         Troops(agent, banner);
                         Troops2(agent, banner);
                     }
@@ -162,7 +162,7 @@ namespace Raise_your_Banner
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);
@@ -178,7 +178,7 @@ namespace Raise_your_Banner
                     def2[i]++;
                     if (def2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);

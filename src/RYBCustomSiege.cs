@@ -136,8 +136,8 @@ namespace Raise_your_Banner
 
         }
         /// <summary>
-        /// Small-flag selection, with its own counters and thresholds. It can pick the same agent
-        /// as Troops does.
+        /// Small-flag selection, with its own counters and thresholds. It counts the same agents
+        /// as Troops does, and passes its pick on when Troops has equipped or queued the agent.
         /// </summary>
         public void Troops2(Agent agent, Banner banner)
         {
@@ -152,7 +152,7 @@ namespace Raise_your_Banner
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);
@@ -168,7 +168,7 @@ namespace Raise_your_Banner
                     def2[i]++;
                     if (def2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);

@@ -32,6 +32,25 @@ namespace Raise_your_Banner.Tests
         }
 
         [Theory]
+        [InlineData(typeof(AA))]
+        [InlineData(typeof(AB))]
+        [InlineData(typeof(RYBCustomField))]
+        [InlineData(typeof(RYBCustomSiege))]
+        public void ATroopPickedByBothSetsAtTheFirstSpawnPassesTheBackFlagToTheNext(Type behaviour)
+        {
+            Settings.Instance = Battle.Quotas(2, 2);
+            Battle battle = new Battle(Battle.Create(behaviour));
+            Agent[][] sides = { battle.SpawnMany(battle.Attackers, 3), battle.SpawnMany(battle.Defenders, 3) };
+            battle.Begin();
+            foreach (Agent[] side in sides)
+            {
+                Assert.True(Battle.Wields(side[1]));
+                Assert.NotNull(Battle.Extra(side[2]));
+                Assert.False(Battle.Wields(side[2]));
+            }
+        }
+
+        [Theory]
         [InlineData(typeof(AB), true, false)]
         [InlineData(typeof(AB), false, true)]
         [InlineData(typeof(RYBCustomSiege), true, false)]
