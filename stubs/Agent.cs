@@ -144,11 +144,12 @@ namespace TaleWorlds.MountAndBlade
         public void WieldInitialWeapons(WeaponWieldActionType type)
         {
             WieldedSlot = EquipmentIndex.None;
-            for (int i = 3; i >= 0; i--)
+            for (int i = 0; i < 4; i++)
             {
                 if (!Equipment[i].IsEmpty)
                 {
                     WieldedSlot = (EquipmentIndex)i;
+                    break;
                 }
             }
         }

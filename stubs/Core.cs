@@ -16,7 +16,7 @@ namespace TaleWorlds.Core
 
     public enum EquipmentIndex { None = -1, Weapon0, Weapon1, Weapon2, Weapon3, ExtraWeaponSlot }
 
-    public enum AgentState { Active, Routed, Unconscious, Killed }
+    public enum AgentState { Active, Killed }
 
     public class BasicCultureObject : MBObjectBase
     {
@@ -91,10 +91,7 @@ namespace TaleWorlds.Core
         }
     }
 
-    public struct Blow
-    {
-        public int InflictedDamage;
-    }
+    public struct Blow { }
 
     public struct AttackCollisionData { }
 

@@ -151,8 +151,7 @@ namespace TaleWorlds.MountAndBlade
         public void HitAgent(Agent affectedAgent, Agent affectorAgent, int damage)
         {
             affectedAgent.Health -= damage;
-            Blow blow = new Blow { InflictedDamage = damage };
-            ForEachBehavior(b => b.OnAgentHit(affectedAgent, affectorAgent, default(MissionWeapon), blow, default(AttackCollisionData)));
+            ForEachBehavior(b => b.OnAgentHit(affectedAgent, affectorAgent, default(MissionWeapon), default(Blow), default(AttackCollisionData)));
         }
 
         public void RemoveAgent(Agent affectedAgent, Agent affectorAgent, AgentState agentState)

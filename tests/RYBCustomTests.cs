@@ -79,8 +79,7 @@ namespace Raise_your_Banner.Tests
         [InlineData(typeof(RYBCustomSiege))]
         public void ThePlayerTakingOverABearerRemovesASmallFlagAndKeepsAStandardUp(Type behaviour)
         {
-            Settings settings = Battle.Quotas(2, 1);
-            Settings.Instance = settings;
+            Settings.Instance = Battle.Quotas(2, 1);
             Battle battle = new Battle(Battle.Create(behaviour));
             Agent small = battle.Spawn(battle.Attackers);
             Agent standard = battle.Spawn(battle.Attackers);
