@@ -23,19 +23,19 @@ namespace Raise_your_Banner
             bool is_player_battle = Mission.Current.CombatType == Mission.MissionCombatType.Combat;
             if (is_player_battle)
             {
-                // Deployment-controlled battles split into sieges, which use AB, and other
-                // battles, which use AA.
+                // Deployment-controlled battles split into sieges, which use RYBSiege, and other
+                // battles, which use RYBField.
                 bool is_field = Mission.Current.MissionLogics.OfType<DeploymentMissionController>().Any();
                 if (is_field)
                 {
                     bool is_siege = Mission.Current.MissionLogics.OfType<SiegeDeploymentMissionController>().Any();
                     if (is_siege)
                     {
-                        mission.AddMissionBehavior(new AB());
+                        mission.AddMissionBehavior(new RYBSiege());
                     }
                     else
                     {
-                        mission.AddMissionBehavior(new AA());
+                        mission.AddMissionBehavior(new RYBField());
                     }
                 }
             }

@@ -46,7 +46,7 @@ namespace Raise_your_Banner.Tests
             Assert.Equal(1, Settings.Instance.Infantry);
             Assert.Equal(0, Settings.Instance.Archer);
 
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             Agent archer = battle.Spawn(battle.Attackers, FormationClass.Ranged);
             Agent infantry = battle.Spawn(battle.Attackers);
             battle.Begin();
@@ -68,11 +68,11 @@ namespace Raise_your_Banner.Tests
         }
 
         [Theory]
-        [InlineData(Mission.MissionCombatType.Combat, typeof(DeploymentMissionController), typeof(AA))]
-        [InlineData(Mission.MissionCombatType.Combat, typeof(SiegeDeploymentMissionController), typeof(AB))]
+        [InlineData(Mission.MissionCombatType.Combat, typeof(DeploymentMissionController), typeof(RYBField))]
+        [InlineData(Mission.MissionCombatType.Combat, typeof(SiegeDeploymentMissionController), typeof(RYBSiege))]
         [InlineData(Mission.MissionCombatType.NoCombat, typeof(DeploymentMissionController), null)]
         [InlineData(Mission.MissionCombatType.Combat, null, null)]
-        public void MainGivesFieldBattlesAAAndSiegesABAndOtherMissionsNothing(Mission.MissionCombatType combatType, Type controller, Type expected)
+        public void MainGivesFieldBattlesRYBFieldAndSiegesRYBSiegeAndOtherMissionsNothing(Mission.MissionCombatType combatType, Type controller, Type expected)
         {
             Mission mission = Mission.Open(combatType);
             if (controller != null)

@@ -12,8 +12,8 @@ namespace Raise_your_Banner.Tests
             Array.FindAll(troops, troop => Battle.Extra(troop) != null).Length + battle.Mission.SpawnedEntities.Count;
 
         [Theory]
-        [InlineData(typeof(AA), false)]
-        [InlineData(typeof(AB), true)]
+        [InlineData(typeof(RYBField), false)]
+        [InlineData(typeof(RYBSiege), true)]
         [InlineData(typeof(RTSField), false)]
         [InlineData(typeof(RTSSiege), true)]
         [InlineData(typeof(RYBCustomField), false)]
@@ -32,8 +32,8 @@ namespace Raise_your_Banner.Tests
         }
 
         [Theory]
-        [InlineData(typeof(AA))]
-        [InlineData(typeof(AB))]
+        [InlineData(typeof(RYBField))]
+        [InlineData(typeof(RYBSiege))]
         [InlineData(typeof(RYBCustomField))]
         [InlineData(typeof(RYBCustomSiege))]
         public void ATroopPickedByBothSetsAtTheFirstSpawnPassesTheBackFlagToTheNext(Type behaviour)
@@ -51,8 +51,8 @@ namespace Raise_your_Banner.Tests
         }
 
         [Theory]
-        [InlineData(typeof(AB), true, false)]
-        [InlineData(typeof(AB), false, true)]
+        [InlineData(typeof(RYBSiege), true, false)]
+        [InlineData(typeof(RYBSiege), false, true)]
         [InlineData(typeof(RYBCustomSiege), true, false)]
         [InlineData(typeof(RYBCustomSiege), false, true)]
         public void AttackerInSiegeAndDefenderInSiegeSwitchEachSide(Type behaviour, bool attackers, bool defenders)

@@ -13,7 +13,7 @@ namespace Raise_your_Banner
     /// dropped later. Two independent counting sets run side by side: set with Process for wielded
     /// flags, set2 with Process2 for back-mounted ones.
     /// </summary>
-    public class AA : MissionLogic
+    public class RYBField : MissionLogic
     {
         private List<Agent> ryblist = new List<Agent>();
         private List<Agent> ryblist2 = new List<Agent>();

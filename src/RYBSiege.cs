@@ -11,7 +11,7 @@ namespace Raise_your_Banner
     /// Siege-only banner logic. Two independent quotas run per troop: the first hands out a banner
     /// that is raised at once, the second one that stays stowed in the extra slot.
     /// </summary>
-    public class AB : MissionLogic
+    public class RYBSiege : MissionLogic
     {
         List<Agent> ryblist = new List<Agent>();
         List<Agent> ryblist2 = new List<Agent>();

@@ -4,13 +4,13 @@ using Xunit;
 
 namespace Raise_your_Banner.Tests
 {
-    public class ABTests
+    public class RYBSiegeTests
     {
         [Fact]
         public void EveryNthTroopOfEachSideWieldsAFlagOnceTheSiegeStarts()
         {
             Settings.Instance = Battle.Quotas(2);
-            Battle battle = new Battle(new AB(), playerAttacks: false);
+            Battle battle = new Battle(new RYBSiege(), playerAttacks: false);
             Agent[] attackers = battle.SpawnMany(battle.Attackers, 2);
             Agent[] defenders = battle.SpawnMany(battle.Defenders, 2, FormationClass.Ranged);
             Assert.Null(Battle.Extra(attackers[1]));
@@ -29,7 +29,7 @@ namespace Raise_your_Banner.Tests
             Settings settings = Battle.Quotas(1, 1);
             settings.ExcludeRangeUnits = true;
             Settings.Instance = settings;
-            Battle battle = new Battle(new AB());
+            Battle battle = new Battle(new RYBSiege());
             Agent archer = battle.Spawn(battle.Attackers, FormationClass.Ranged);
             Agent horseArcher = battle.Spawn(battle.Attackers, FormationClass.HorseArcher, mounted: true);
             Agent infantry = battle.Spawn(battle.Attackers);
@@ -46,7 +46,7 @@ namespace Raise_your_Banner.Tests
         public void ThrowingWeaponsChooseTheRVariantBackFlag()
         {
             Settings.Instance = Battle.Quotas(0, 1);
-            Battle battle = new Battle(new AB());
+            Battle battle = new Battle(new RYBSiege());
             Agent[] throwers = battle.SpawnMany(battle.Attackers, 8, FormationClass.Infantry, Battle.ThrowingAxe);
             battle.Begin();
             Assert.All(throwers, thrower => Assert.Contains(Battle.Extra(thrower), new[] { "sryb01r", "vsryb01r" }));

@@ -5,13 +5,13 @@ using Xunit;
 
 namespace Raise_your_Banner.Tests
 {
-    public class AATests
+    public class RYBFieldTests
     {
         [Fact]
         public void EveryNthEligibleTroopOfEachSideAndGroupWieldsAFlagOnceTheMissionStarts()
         {
             Settings.Instance = Battle.Quotas(2);
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             Agent[] attackers = battle.SpawnMany(battle.Attackers, 4);
             Agent[] defenders = battle.SpawnMany(battle.Defenders, 2);
             Agent[] archers = battle.SpawnMany(battle.Attackers, 2, FormationClass.Ranged);
@@ -32,7 +32,7 @@ namespace Raise_your_Banner.Tests
         public void HeroesThePlayerTroopsOutsideTheLevelsAndNonSoldiersOffThePlayersTeamAreNotCounted()
         {
             Settings.Instance = Battle.Quotas(2);
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             battle.Mission.SpawnAgent(null, new Equipment(), battle.Defenders, new Banner());
             battle.Spawn(battle.Defenders, hero: true);
             battle.Spawn(battle.Defenders, level: 0);
@@ -52,7 +52,7 @@ namespace Raise_your_Banner.Tests
         public void ATroopWhoseExtraSlotIsFullPassesThePickToTheNext()
         {
             Settings.Instance = Battle.Quotas(2);
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             battle.Spawn(battle.Attackers);
             Agent full = battle.Spawn(battle.Attackers, extra: Battle.Javelin);
             Agent next = battle.Spawn(battle.Attackers);
@@ -65,7 +65,7 @@ namespace Raise_your_Banner.Tests
         public void TheSecondSetGivesABackFlagTheRVariantToTroopsWithAPolearm()
         {
             Settings.Instance = Battle.Quotas(0, 1);
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             Agent[] spearmen = battle.SpawnMany(battle.Attackers, 8, FormationClass.Infantry, Battle.Spear);
             Agent swordsman = battle.Spawn(battle.Attackers);
             battle.Begin();
@@ -78,7 +78,7 @@ namespace Raise_your_Banner.Tests
         public void ABearerHitBelow80GoesBackToItsWeaponsUnlessThePlayerTookItOver()
         {
             Settings.Instance = Battle.Quotas(1);
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             Agent bearer = battle.Spawn(battle.Attackers);
             Agent takenOver = battle.Spawn(battle.Attackers);
             battle.Begin();
@@ -96,7 +96,7 @@ namespace Raise_your_Banner.Tests
         public void AFireAtWillOrderSendsRangedBearersBackToTheirWeapons()
         {
             Settings.Instance = Battle.Quotas(1);
-            Battle battle = new Battle(new AA());
+            Battle battle = new Battle(new RYBField());
             Agent archer = battle.Spawn(battle.Attackers, FormationClass.Ranged);
             Agent horseArcher = battle.Spawn(battle.Attackers, FormationClass.HorseArcher, mounted: true);
             Agent infantry = battle.Spawn(battle.Attackers);
