@@ -118,7 +118,7 @@ namespace Raise_your_Banner
                         // If the extra slot is already filled, the count is not reduced. The next
                         // agent in the same slot is then picked immediately, so the quota shifts
                         // forward instead of being lost.
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                         {
                             // Before all teams are deployed, the agent and its banner are only
                             // queued. Process runs for them later, from OnTeamDeployed.
@@ -136,7 +136,7 @@ namespace Raise_your_Banner
                 def[i]++;
                 if (def[i] >= @set[i])
                 {
-                    if (agent.Equipment[4].IsEmpty)
+                    if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                     {
                         if (first)
                             ryblist.Add(agent, banner);
@@ -162,7 +162,7 @@ namespace Raise_your_Banner
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);
@@ -178,7 +178,7 @@ namespace Raise_your_Banner
                     def2[i]++;
                     if (def2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);
@@ -200,7 +200,7 @@ namespace Raise_your_Banner
         /// </summary>
         public void Process(Agent agent, Banner banner)
         {
-            if (agent.Equipment[4].IsEmpty)
+            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
                 string a = "default";
                 try
@@ -266,7 +266,7 @@ namespace Raise_your_Banner
         public void Process2(Agent agent, Banner banner)
         {
             string r = null;
-            if (agent.Equipment[4].IsEmpty)
+            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
                 MissionEquipment equipment = agent.Equipment;
                 // Only the four weapon slots are checked. If any of them holds a throwing knife,
@@ -298,9 +298,9 @@ namespace Raise_your_Banner
             {
                 // When the player takes control of a bearer, a small flag is removed outright. Any
                 // item in the slot stops being tracked.
-                if (agent != null && agent.IsPlayerControlled && !agent.Equipment[4].IsEmpty)
+                if (agent != null && agent.IsPlayerControlled && !agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                 {
-                    if (agent.Equipment[4].Item.Name.Contains("RYB_small"))
+                    if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].Item.Name.Contains("RYB_small"))
                     {
                         agent.RemoveEquippedWeapon(EquipmentIndex.ExtraWeaponSlot);
                     }
@@ -321,7 +321,7 @@ namespace Raise_your_Banner
                 // Runs once health drops below 80, and only for standards that are still tracked.
                 // Switching back to the initial weapons and unsubscribing keeps this from running
                 // again for the same agent.
-                if (!endbutton && mylist.Contains(agent) && !agent.Equipment[4].IsEmpty && (newHealth < 80f))
+                if (!endbutton && mylist.Contains(agent) && !agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && (newHealth < 80f))
                 {
                     agent.WieldInitialWeapons(Agent.WeaponWieldActionType.InstantAfterPickUp);
                     this.mylist.Remove(agent);

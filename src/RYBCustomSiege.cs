@@ -104,7 +104,7 @@ namespace Raise_your_Banner
                     // count is left as it is and the next agent in the slot is picked instead.
                     if (atk[i] >= @set[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                         {
                             // Agents are queued until all teams are deployed, then equipped in
                             // OnTeamDeployed.
@@ -122,7 +122,7 @@ namespace Raise_your_Banner
                 def[i]++;
                 if (def[i] >= @set[i])
                 {
-                    if (agent.Equipment[4].IsEmpty)
+                    if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                     {
                         if (first)
                             ryblist.Add(agent, banner);
@@ -152,7 +152,7 @@ namespace Raise_your_Banner
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);
@@ -168,7 +168,7 @@ namespace Raise_your_Banner
                     def2[i]++;
                     if (def2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty && !ryblist.ContainsKey(agent))
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.ContainsKey(agent))
                         {
                             if (first)
                                 ryblist2.Add(agent, banner);
@@ -185,7 +185,7 @@ namespace Raise_your_Banner
 
         public void Process(Agent agent, Banner banner)
         {
-            if (agent.Equipment[4].IsEmpty)
+            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
                 string a = "default";
                 try
@@ -247,7 +247,7 @@ namespace Raise_your_Banner
         public void Process2(Agent agent, Banner banner)
         {
             string r = null;
-            if (agent.Equipment[4].IsEmpty)
+            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
                 MissionEquipment equipment = agent.Equipment;
                 // Any throwing weapon in slots 0..3 selects the "r" item variant.
@@ -275,9 +275,9 @@ namespace Raise_your_Banner
             {
                 // When the player takes over a bearer, a small flag is removed and the agent stops
                 // being tracked.
-                if (agent != null && agent.IsPlayerControlled && !agent.Equipment[4].IsEmpty)
+                if (agent != null && agent.IsPlayerControlled && !agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                 {
-                    if (agent.Equipment[4].Item.Name.Contains("RYB_small"))
+                    if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].Item.Name.Contains("RYB_small"))
                     {
                         agent.RemoveEquippedWeapon(EquipmentIndex.ExtraWeaponSlot);
                     }
@@ -297,7 +297,7 @@ namespace Raise_your_Banner
             {
                 // Health below 80 makes the bearer go back to its weapons. The handler then
                 // unsubscribes so it runs only once.
-                if (!endbutton && mylist.Contains(agent) && !agent.Equipment[4].IsEmpty && (newHealth < 80f))
+                if (!endbutton && mylist.Contains(agent) && !agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && (newHealth < 80f))
                 {
                     agent.WieldInitialWeapons(Agent.WeaponWieldActionType.InstantAfterPickUp);
                     this.mylist.Remove(agent);

@@ -475,8 +475,7 @@ namespace Raise_your_Banner
 
         /// <summary>
         /// When the player takes over a flag bearer, the agent leaves mylist, so it no longer drops
-        /// the flag on being hit. It stays in mylist2 for fire-at-will orders. Slot index 4 is the
-        /// extra weapon slot checked elsewhere.
+        /// the flag on being hit. It stays in mylist2 for fire-at-will orders.
         /// </summary>
         protected override void OnAgentControllerChanged(Agent agent, Agent.ControllerType oldController)
         {
@@ -487,7 +486,7 @@ namespace Raise_your_Banner
             {
                 // The empty catch swallows any exception from reading the slot or from the list
                 // calls, so a failure here cannot break the mission callback.
-                if (agent != null && agent.IsPlayerControlled && !agent.Equipment[4].IsEmpty && mylist.Contains(agent))
+                if (agent != null && agent.IsPlayerControlled && !agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && mylist.Contains(agent))
                 {
                     mylist.Remove(agent);
                 }
@@ -514,7 +513,7 @@ namespace Raise_your_Banner
             try
             {
                 // The not-empty check on the extra slot skips agents whose flag is already gone.
-                if (mylist.Contains(affectedAgent) && !affectedAgent.Equipment[4].IsEmpty)
+                if (mylist.Contains(affectedAgent) && !affectedAgent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                 {
                     if (affectedAgent.Health <80)
                     {

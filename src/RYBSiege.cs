@@ -124,11 +124,11 @@ namespace Raise_your_Banner
                 else if (di == i && set[i] > 0 && is_attacker && attacker)
                 {
                     atk[i]++;
-                    // If slot 4 is already occupied, the counter stays at or above the ratio and
-                    // the next eligible agent of that group gets the banner instead.
+                    // If the extra slot is already occupied, the counter stays at or above the ratio
+                    // and the next eligible agent of that group gets the banner instead.
                     if (atk[i] >= set[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                         {
                             if (first)
                             {
@@ -150,7 +150,7 @@ namespace Raise_your_Banner
                     def[i]++;
                     if (def[i] >= set[i])
                     {
-                        if (agent.Equipment[4].IsEmpty)
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                         {
                             if (first)
                             {
@@ -186,7 +186,7 @@ namespace Raise_your_Banner
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty && !ryblist.Contains(agent))
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.Contains(agent))
                         {
                             if (first)
                             {
@@ -206,7 +206,7 @@ namespace Raise_your_Banner
                     def2[i]++;
                     if (def2[i] >= set2[i])
                     {
-                        if (agent.Equipment[4].IsEmpty && !ryblist.Contains(agent))
+                        if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && !ryblist.Contains(agent))
                         {
                             if (first)
                             {
@@ -230,7 +230,7 @@ namespace Raise_your_Banner
         /// </summary>
         public void Process(Agent agent)
         {
-            if (agent.Equipment[4].IsEmpty)
+            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
                 int a;
                 a = random.Next(5);
@@ -308,7 +308,7 @@ namespace Raise_your_Banner
         /// </summary>
         public void Process2(Agent agent)
         {
-            if (agent.Equipment[4].IsEmpty)
+            if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
                 Equipment spawnEquipment = agent.SpawnEquipment.Clone();
                 bool have_secondary = false;
@@ -385,7 +385,7 @@ namespace Raise_your_Banner
             {
                 // Once the player takes control of a banner carrier, it leaves the list so hits no
                 // longer force it to switch weapons.
-                if (agent != null && agent.IsPlayerControlled == true && !agent.Equipment[4].IsEmpty && mylist.Contains(agent))
+                if (agent != null && agent.IsPlayerControlled == true && !agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty && mylist.Contains(agent))
                 {
                     mylist.Remove(agent);
                 }
@@ -400,7 +400,7 @@ namespace Raise_your_Banner
             base.OnAgentHit(affectedAgent, affectorAgent, in affectorWeapon, in blow, in attackCollisionData);
             try
             {
-                if (mylist.Contains(affectedAgent) && !affectedAgent.Equipment[4].IsEmpty)
+                if (mylist.Contains(affectedAgent) && !affectedAgent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
                 {
                     // Threshold is absolute health, not a percentage. Below 80, the agent drops
                     // back to its initial weapons, and it is removed from the list so this happens
