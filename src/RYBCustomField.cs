@@ -46,7 +46,7 @@ namespace Raise_your_Banner
         private bool endbutton = false;
         private bool first = true;
         private short teamcount = 1;
-        private OrderController x;
+        private OrderController orderController;
         public override void OnTeamDeployed(Team team)
         {
             base.OnTeamDeployed(team);
@@ -342,12 +342,12 @@ namespace Raise_your_Banner
             // available.
             if (oldMissionMode == MissionMode.Deployment)
             {
-                x = Agent.Main.Team.PlayerOrderController;
-                this.x.OnOrderIssued += this.X_OnOrderIssued;
+                orderController = Agent.Main.Team.PlayerOrderController;
+                this.orderController.OnOrderIssued += this.OrderController_OnOrderIssued;
 
             }
         }
-        private void X_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
+        private void OrderController_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
         {
             // Only FollowMe affects bearers. Only ranged bearers in mylist2 put their standard
             // away, and they are dropped from both lists.
@@ -389,9 +389,9 @@ namespace Raise_your_Banner
                 {
                     try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
                 }
-                if (x != null)
+                if (orderController != null)
                 {
-                    try { x.OnOrderIssued -= new OnOrderIssuedDelegate(X_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
                 }
                 endbutton = true;
             }
@@ -405,9 +405,9 @@ namespace Raise_your_Banner
                 {
                     try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
                 }
-                if (x != null)
+                if (orderController != null)
                 {
-                    try { x.OnOrderIssued -= new OnOrderIssuedDelegate(X_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
                 }
                 endbutton = true;
             }

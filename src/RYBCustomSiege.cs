@@ -43,7 +43,7 @@ namespace Raise_your_Banner
         private readonly bool attacker = Settings.Instance.AttackerInSiege;
         private readonly bool defender = Settings.Instance.DefenderInSiege;
         private short teamcount = 1;
-        private OrderController x;
+        private OrderController orderController;
         public override void OnTeamDeployed(Team team)
         {
             base.OnTeamDeployed(team);
@@ -317,12 +317,12 @@ namespace Raise_your_Banner
             // Subscription waits until deployment ends, when Agent.Main exists.
             if (oldMissionMode == MissionMode.Deployment)
             {
-                x = Agent.Main.Team.PlayerOrderController;
-                this.x.OnOrderIssued += this.X_OnOrderIssued;
+                orderController = Agent.Main.Team.PlayerOrderController;
+                this.orderController.OnOrderIssued += this.OrderController_OnOrderIssued;
 
             }
         }
-        private void X_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
+        private void OrderController_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
         {
             // A follow order makes only ranged bearers switch back to their weapons.
             if (!endbutton && orderType == OrderType.FollowMe)
@@ -358,9 +358,9 @@ namespace Raise_your_Banner
                 {
                     try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
                 }
-                if (x != null)
+                if (orderController != null)
                 {
-                    try { x.OnOrderIssued -= new OnOrderIssuedDelegate(X_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
                 }
                 endbutton = true;
             }
@@ -374,9 +374,9 @@ namespace Raise_your_Banner
                 {
                     try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
                 }
-                if (x != null)
+                if (orderController != null)
                 {
-                    try { x.OnOrderIssued -= new OnOrderIssuedDelegate(X_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
                 }
                 endbutton = true;
             }

@@ -541,7 +541,7 @@ namespace Raise_your_Banner
             if (oldMissionMode == MissionMode.Deployment)
             {
                 orderController = Agent.Main.Team.PlayerOrderController;
-                orderController.OnOrderIssued += X_OnOrderIssued;
+                orderController.OnOrderIssued += OrderController_OnOrderIssued;
             }
         }
         /// <summary>
@@ -549,7 +549,7 @@ namespace Raise_your_Banner
         /// weapons and are removed from both lists, so neither damage nor later orders act on them
         /// again.
         /// </summary>
-        private void X_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
+        private void OrderController_OnOrderIssued(OrderType orderType, MBReadOnlyList<Formation> appliedFormations, params object[] delegateParams)
         {
                 if (orderType == OrderType.FireAtWill)
                 {
@@ -589,7 +589,7 @@ namespace Raise_your_Banner
             {
                 try
                 {
-                    orderController.OnOrderIssued -= X_OnOrderIssued;
+                    orderController.OnOrderIssued -= OrderController_OnOrderIssued;
                 }
                 catch
                 {
