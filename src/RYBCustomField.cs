@@ -280,7 +280,7 @@ namespace Raise_your_Banner
                         }
                 // Items are expected as RYB_small_<n>, plus an "r" variant for each n. A null r
                 // adds nothing to the string.
-                string weaponstr = ("RYB_small_" + random.Next(Howmuch("small")).ToString() + r).ToString();
+                string weaponstr = "RYB_small_" + random.Next(Howmuch("small")) + r;
 
                 MissionWeapon banner1 = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>(weaponstr), null, banner);
 
@@ -357,10 +357,9 @@ namespace Raise_your_Banner
                 {
                     foreach (Formation formation in appliedFormations)
                     {
-                        IEnumerable<Agent> unitsWithoutDetachedOnes = formation.GetUnitsWithoutDetachedOnes();
                         // The units are copied into a list before the loop, so any change to the
                         // formation during the loop does not affect it.
-                        var list = unitsWithoutDetachedOnes.ToList();
+                        var list = formation.GetUnitsWithoutDetachedOnes().ToList();
                         foreach (Agent agent in list)
                         {
                             if (mylist2.Contains(agent))
@@ -387,11 +386,11 @@ namespace Raise_your_Banner
             {
                 foreach (Agent agent in this.mylist)
                 {
-                    try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
+                    try { agent.OnAgentHealthChanged -= Bearer_OnAgentHealthChanged; } catch { }
                 }
                 if (orderController != null)
                 {
-                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= OrderController_OnOrderIssued; } catch { }
                 }
                 endbutton = true;
             }
@@ -403,11 +402,11 @@ namespace Raise_your_Banner
             {
                 foreach (Agent agent in this.mylist)
                 {
-                    try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
+                    try { agent.OnAgentHealthChanged -= Bearer_OnAgentHealthChanged; } catch { }
                 }
                 if (orderController != null)
                 {
-                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= OrderController_OnOrderIssued; } catch { }
                 }
                 endbutton = true;
             }

@@ -258,7 +258,7 @@ namespace Raise_your_Banner
                             r = "r";
                             break;
                         }
-                string weaponstr = ("RYB_small_" + random.Next(Howmuch("small")).ToString() + r).ToString();
+                string weaponstr = "RYB_small_" + random.Next(Howmuch("small")) + r;
 
                 MissionWeapon banner1 = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>(weaponstr), null, banner);
 
@@ -331,8 +331,7 @@ namespace Raise_your_Banner
                 {
                     foreach (Formation formation in appliedFormations)
                     {
-                        IEnumerable<Agent> unitsWithoutDetachedOnes = formation.GetUnitsWithoutDetachedOnes();
-                        var list = unitsWithoutDetachedOnes.ToList();
+                        var list = formation.GetUnitsWithoutDetachedOnes().ToList();
                         foreach (Agent agent in list)
                         {
                             if (mylist2.Contains(agent))
@@ -356,11 +355,11 @@ namespace Raise_your_Banner
             {
                 foreach (Agent agent in this.mylist)
                 {
-                    try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
+                    try { agent.OnAgentHealthChanged -= Bearer_OnAgentHealthChanged; } catch { }
                 }
                 if (orderController != null)
                 {
-                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= OrderController_OnOrderIssued; } catch { }
                 }
                 endbutton = true;
             }
@@ -372,11 +371,11 @@ namespace Raise_your_Banner
             {
                 foreach (Agent agent in this.mylist)
                 {
-                    try { agent.OnAgentHealthChanged -= new Agent.OnAgentHealthChangedDelegate(Bearer_OnAgentHealthChanged); } catch { }
+                    try { agent.OnAgentHealthChanged -= Bearer_OnAgentHealthChanged; } catch { }
                 }
                 if (orderController != null)
                 {
-                    try { orderController.OnOrderIssued -= new OnOrderIssuedDelegate(OrderController_OnOrderIssued); } catch { }
+                    try { orderController.OnOrderIssued -= OrderController_OnOrderIssued; } catch { }
                 }
                 endbutton = true;
             }

@@ -559,7 +559,7 @@ namespace Raise_your_Banner
                         {
                             // The unit list is copied first, so removing agents from the tracking
                             // lists cannot disturb the enumeration.
-                            List<Agent> agent = i.GetUnitsWithoutDetachedOnes().ToList<Agent>();
+                            List<Agent> agent = i.GetUnitsWithoutDetachedOnes().ToList();
                             foreach (Agent j in agent)
                             {
                                 if (mylist2.Contains(j))
