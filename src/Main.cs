@@ -20,13 +20,13 @@ namespace Raise_your_Banner
         {
             base.OnMissionBehaviorInitialize(mission);
             // Only combat missions get banners.
-            bool is_player_battle = Mission.Current.CombatType == Mission.MissionCombatType.Combat;
-            if (is_player_battle)
+            bool is_combat = Mission.Current.CombatType == Mission.MissionCombatType.Combat;
+            if (is_combat)
             {
                 // Deployment-controlled battles split into sieges, which use RYBSiege, and other
                 // battles, which use RYBField.
-                bool is_field = Mission.Current.MissionLogics.OfType<DeploymentMissionController>().Any();
-                if (is_field)
+                bool has_deployment = Mission.Current.MissionLogics.OfType<DeploymentMissionController>().Any();
+                if (has_deployment)
                 {
                     bool is_siege = Mission.Current.MissionLogics.OfType<SiegeDeploymentMissionController>().Any();
                     if (is_siege)

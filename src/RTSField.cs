@@ -76,13 +76,13 @@ namespace Raise_your_Banner
                 bool isPlayerControlled = agent.IsPlayerControlled;
                 // The range includes both ends.
                 bool levelBetweenMinMax = level >= min && level <= max;
-                bool isPlayer = (agent.Team == Mission.Current.PlayerTeam);
+                bool isPlayerTeam = (agent.Team == Mission.Current.PlayerTeam);
 
                 // Heroes and player-controlled agents are never counted.
                 if ((!isHero && !isPlayerControlled) && levelBetweenMinMax)
                 {
                     // Non-soldiers are counted only on the player's team.
-                    if (isSoldier || isPlayer)
+                    if (isSoldier || isPlayerTeam)
                     {
                         this.Troops(agent, banner);
                     }
@@ -178,8 +178,8 @@ namespace Raise_your_Banner
             // Entities of inactive agents stay where they were last placed.
             foreach (KeyValuePair<Agent, GameEntity> kvp in mylist)
             {
-                bool a = kvp.Key == null || !kvp.Key.IsActive();
-                if (!a)
+                bool inactive = kvp.Key == null || !kvp.Key.IsActive();
+                if (!inactive)
                 {
                     bool mounted = kvp.Key.HasMount;
                     if (mounted)
@@ -204,8 +204,8 @@ namespace Raise_your_Banner
         {
             base.OnAgentRemoved(affectedAgent, affectorAgent, agentState, blow);
             // Only agents that carry a banner need cleanup.
-            bool isalive = affectedAgent != null && mylist != null && mylist.ContainsKey(affectedAgent);
-            if (isalive)
+            bool isbearer = affectedAgent != null && mylist != null && mylist.ContainsKey(affectedAgent);
+            if (isbearer)
             {
                 List<Agent> agentlist = new List<Agent>();
                 if (affectedAgent != null)

@@ -74,13 +74,13 @@ namespace Raise_your_Banner
                 bool isPlayerControlled = agent.IsPlayerControlled;
                 // The range includes both ends.
                 bool levelBetweenMinMax = level >= min && level <= max;
-                bool isPlayer = (agent.Team == Mission.Current.PlayerTeam);
+                bool isPlayerTeam = (agent.Team == Mission.Current.PlayerTeam);
 
                 // Heroes and player-controlled agents are never counted.
                 if ((!isHero && !isPlayerControlled) && levelBetweenMinMax)
                 {
                     // Non-soldiers are counted only on the player's team.
-                    if (isSoldier || isPlayer)
+                    if (isSoldier || isPlayerTeam)
                     {
                         this.Troops(agent, banner);
                     }
@@ -175,9 +175,9 @@ namespace Raise_your_Banner
             foreach (KeyValuePair<Agent, GameEntity> kvp in mylist)
             {
                 // Entities of inactive agents stay where they were last placed.
-                bool a = kvp.Key == null || !kvp.Key.IsActive();
+                bool inactive = kvp.Key == null || !kvp.Key.IsActive();
 
-                if (!a)
+                if (!inactive)
                 {
                     bool mounted = kvp.Key.HasMount;
                     if (mounted)
@@ -203,9 +203,9 @@ namespace Raise_your_Banner
             base.OnAgentRemoved(affectedAgent, affectorAgent, agentState, blow);
 
             // Only agents that carry a banner need cleanup.
-            bool isalive = affectedAgent != null && mylist != null && mylist.ContainsKey(affectedAgent);
+            bool isbearer = affectedAgent != null && mylist != null && mylist.ContainsKey(affectedAgent);
 
-            if (isalive)
+            if (isbearer)
             {
                 List<Agent> agentlist = new List<Agent>();
 

@@ -78,12 +78,12 @@ namespace Raise_your_Banner
 
             if (agent.IsHuman)
             {
-                int number = agent.Character.Level;
+                int level = agent.Character.Level;
                 bool isSoldier = agent.Character.IsSoldier;
                 bool isHero = agent.Character.IsHero;
                 bool isPlayer = agent.IsPlayerControlled;
                 // Both level bounds are inclusive.
-                bool isValidate = number >= min && number <= max;
+                bool isValidate = level >= min && level <= max;
                 bool hisTeam = agent.Team == Mission.Current.PlayerTeam;
                 if (!isHero & !isPlayer & isValidate)
                 {
@@ -202,27 +202,27 @@ namespace Raise_your_Banner
         {
             if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
-                string a = "default";
+                string culture = "default";
                 try
                 {
                     if (agent.Character.Culture.StringId == null)
-                        a = "default";
+                        culture = "default";
                     else
-                        a = agent.Character.Culture.StringId;
+                        culture = agent.Character.Culture.StringId;
                 }
-                catch { a = "default"; }
+                catch { culture = "default"; }
                 // If the culture has no standard items, the "default" set is used. "default" must
                 // have at least one item, because random.Next(0) returns 0 and item "_0" is then
                 // looked up even though it does not exist.
-                int many = Howmuch(a);
+                int many = Howmuch(culture);
                 if (many == 0)
                 {
-                    a = "default";
+                    culture = "default";
                     many = Howmuch("default");
                 }
                 // Picks an index from 0 to many-1. With 3 items, ids _0, _1 and _2 are possible.
                 int number = random.Next(many);
-                string id = "RYB_" + a + "_" + number.ToString();
+                string id = "RYB_" + culture + "_" + number.ToString();
                 MissionWeapon banner1 = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>(id), null, banner);
                 agent.EquipWeaponToExtraSlotAndWield(ref banner1);
                 mylist.Add(agent);

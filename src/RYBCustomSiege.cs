@@ -71,12 +71,12 @@ namespace Raise_your_Banner
 
             if (agent.IsHuman)
             {
-                int number = agent.Character.Level;
+                int level = agent.Character.Level;
                 bool isSoldier = agent.Character.IsSoldier;
                 bool isHero = agent.Character.IsHero;
                 bool isPlayer = agent.IsPlayerControlled;
                 // Level bounds are inclusive.
-                bool isValidate = number >= min && number <= max;
+                bool isValidate = level >= min && level <= max;
                 bool hisTeam = agent.Team == Mission.Current.PlayerTeam;
                 if (!isHero & !isPlayer & isValidate)
                 {
@@ -187,25 +187,25 @@ namespace Raise_your_Banner
         {
             if (agent.Equipment[EquipmentIndex.ExtraWeaponSlot].IsEmpty)
             {
-                string a = "default";
+                string culture = "default";
                 try
                 {
                     if (agent.Character.Culture.StringId == null)
-                        a = "default";
+                        culture = "default";
                     else
-                        a = agent.Character.Culture.StringId;
+                        culture = agent.Character.Culture.StringId;
                 }
-                catch { a = "default"; }
+                catch { culture = "default"; }
                 // Falls back to the "default" set when the culture has no items. That set must not
                 // be empty.
-                int many = Howmuch(a);
+                int many = Howmuch(culture);
                 if (many == 0)
                 {
-                    a = "default";
+                    culture = "default";
                     many = Howmuch("default");
                 }
                 int number = random.Next(many);
-                string id = "RYB_" + a + "_" + number.ToString();
+                string id = "RYB_" + culture + "_" + number.ToString();
                 MissionWeapon banner1 = new MissionWeapon(MBObjectManager.Instance.GetObject<ItemObject>(id), null, banner);
                 // Tracked agents drop the standard when wounded. Ranged bearers also put it away
                 // on a follow order.

@@ -58,14 +58,14 @@ namespace Raise_your_Banner
         public override void AfterStart()
         {
             base.AfterStart();
-            foreach (Agent i in ryblist)
+            foreach (Agent agent in ryblist)
             {
-                Process(i);
+                Process(agent);
             }
             ryblist.Clear();
-            foreach (Agent i in ryblist2)
+            foreach (Agent agent in ryblist2)
             {
-                Process2(i);
+                Process2(agent);
             }
             ryblist2.Clear();
             first = false;
@@ -88,10 +88,10 @@ namespace Raise_your_Banner
                 bool ishero = agent.Character.IsHero;
                 bool ispcontrolled = agent.IsPlayerControlled;
                 bool islevel = level >= min && level <= max;
-                bool isplyaer = agent.Team.IsPlayerTeam;
+                bool isplayerteam = agent.Team.IsPlayerTeam;
                 if (ishero == false && ispcontrolled == false && islevel == true)
                 {
-                    if (issoldier == true || isplyaer == true)
+                    if (issoldier == true || isplayerteam == true)
                     {
                         Troops(agent);
                         Troops2(agent);
@@ -122,21 +122,21 @@ namespace Raise_your_Banner
         public void Troops(Agent agent)
         {
             // Formation groups above 3 are all folded into index 4, the catch-all slot in set.
-            int b = agent.Character.DefaultFormationGroup;
+            int my_group = agent.Character.DefaultFormationGroup;
             bool attacker = agent.Team.IsAttacker;
             
-            if (b > 3)
+            if (my_group > 3)
             {
-                b = 4;
+                my_group = 4;
             }
 
 
 
-            // At most one branch matches, the one where i equals b, and it returns right away. A
-            // type whose threshold is 0 or below is never counted.
+            // At most one branch matches, the one where i equals my_group, and it returns right away.
+            // A type whose threshold is 0 or below is never counted.
             for (sbyte i = 0; i < 5; i++)
             {
-                    if (b == i && set[i] > 0 && attacker == true)
+                    if (my_group == i && set[i] > 0 && attacker == true)
                     {
                         atk[i]++;
                         if (atk[i] >= set[i])
@@ -163,7 +163,7 @@ namespace Raise_your_Banner
                         }
                         return;
                     }
-                    else if (b == i && set[i] > 0 && attacker == false)
+                    else if (my_group == i && set[i] > 0 && attacker == false)
                     {
                         def[i]++;
                         if (def[i] >= set[i])
@@ -193,20 +193,20 @@ namespace Raise_your_Banner
             /// </summary>
             public void Troops2(Agent agent)
             {
-                int b = agent.Character.DefaultFormationGroup;
+                int my_group = agent.Character.DefaultFormationGroup;
                 bool attacker = agent.Team.IsAttacker;
 
                
-                if (b > 3)
+                if (my_group > 3)
                 {
-                    b = 4;
+                    my_group = 4;
                 }
 
                    
 
                 for (sbyte i = 0; i < 5; i++)
                 {
-                    if (b == i && set2[i] > 0 && attacker == true)
+                    if (my_group == i && set2[i] > 0 && attacker == true)
                     {
                         atk2[i]++;
                         if (atk2[i] >= set2[i])
@@ -230,7 +230,7 @@ namespace Raise_your_Banner
                         }
                         return;
                     }
-                    else if (b == i && set2[i] > 0 && attacker == false)
+                    else if (my_group == i && set2[i] > 0 && attacker == false)
                     {
                         def2[i]++;
                         if (def2[i] >= set2[i])
@@ -380,7 +380,7 @@ namespace Raise_your_Banner
                 // equipment; the copy only serves to read the item classes. Any one-handed or
                 // two-handed polearm limits the choice to the "r" variants.
                 Equipment equipment = agent.SpawnEquipment.Clone(false);
-                bool ballistae = false;
+                bool has_polearm = false;
                 for (sbyte index = 0; index < 4; ++index)
                 {
                     bool isempty = equipment[index].IsEmpty;
@@ -388,7 +388,7 @@ namespace Raise_your_Banner
                     {
                         if (equipment[index].Item.PrimaryWeapon.WeaponClass == WeaponClass.OneHandedPolearm|| equipment[index].Item.PrimaryWeapon.WeaponClass == WeaponClass.TwoHandedPolearm)
                         {
-                            ballistae = true;
+                            has_polearm = true;
                             break;
                         }
                     }
@@ -401,7 +401,7 @@ namespace Raise_your_Banner
                 // numbers are always drawn, even though only one of them is used.
                 int rngA = random.Next(6);
 
-                if (ballistae) {
+                if (has_polearm) {
 
 
                     switch(rngL) { 
@@ -555,18 +555,18 @@ namespace Raise_your_Banner
                 {
                     if (appliedFormations!= null && appliedFormations.Count() > 0)
                     {
-                        foreach (Formation i in appliedFormations)
+                        foreach (Formation formation in appliedFormations)
                         {
                             // The unit list is copied first, so removing agents from the tracking
                             // lists cannot disturb the enumeration.
-                            List<Agent> agent = i.GetUnitsWithoutDetachedOnes().ToList();
-                            foreach (Agent j in agent)
+                            List<Agent> units = formation.GetUnitsWithoutDetachedOnes().ToList();
+                            foreach (Agent agent in units)
                             {
-                                if (mylist2.Contains(j))
+                                if (mylist2.Contains(agent))
                                 {
-                                    j.WieldInitialWeapons(Agent.WeaponWieldActionType.WithAnimationUninterruptible);
-                                    mylist.Remove(j);
-                                    mylist2.Remove(j);
+                                    agent.WieldInitialWeapons(Agent.WeaponWieldActionType.WithAnimationUninterruptible);
+                                    mylist.Remove(agent);
+                                    mylist2.Remove(agent);
 
                                 }
 

@@ -107,21 +107,21 @@ namespace Raise_your_Banner
         /// </summary>
         public void Troops(Agent agent)
         {
-            int di = agent.Character.DefaultFormationGroup;
+            int my_group = agent.Character.DefaultFormationGroup;
             bool is_attacker = agent.Team.IsAttacker;
-            if (di > 3)
+            if (my_group > 3)
             {
-                di = 4;
+                my_group = 4;
             }
             for (sbyte i = 0; i < 5; i++)
             {
                 // Ranged groups 1 and 3 are skipped entirely when ExcludeRangeUnits is set, so
                 // their counters never move.
-                if (exclude && (di == 1 || di == 3))
+                if (exclude && (my_group == 1 || my_group == 3))
                 {
                     ;
                 }
-                else if (di == i && set[i] > 0 && is_attacker && attacker)
+                else if (my_group == i && set[i] > 0 && is_attacker && attacker)
                 {
                     atk[i]++;
                     // If the extra slot is already occupied, the counter stays at or above the ratio
@@ -145,7 +145,7 @@ namespace Raise_your_Banner
                     // match.
                     return;
                 }
-                else if (di == i && set[i] > 0 && !is_attacker && defender)
+                else if (my_group == i && set[i] > 0 && !is_attacker && defender)
                 {
                     def[i]++;
                     if (def[i] >= set[i])
@@ -173,15 +173,15 @@ namespace Raise_your_Banner
         /// </summary>
         public void Troops2(Agent agent)
         {
-            int di = agent.Character.DefaultFormationGroup;
+            int my_group = agent.Character.DefaultFormationGroup;
             bool is_attacker = agent.Team.IsAttacker;
-            if (di > 3)
+            if (my_group > 3)
             {
-                di = 4;
+                my_group = 4;
             }
             for (sbyte i = 0; i < 5; i++)
             {
-                if (di == i && set2[i] > 0 && is_attacker && attacker)
+                if (my_group == i && set2[i] > 0 && is_attacker && attacker)
                 {
                     atk2[i]++;
                     if (atk2[i] >= set2[i])
@@ -201,7 +201,7 @@ namespace Raise_your_Banner
                     }
                     return;
                 }
-                else if (di == i && set2[i] > 0 && !is_attacker && defender)
+                else if (my_group == i && set2[i] > 0 && !is_attacker && defender)
                 {
                     def2[i]++;
                     if (def2[i] >= set2[i])
